@@ -109,7 +109,7 @@ namespace AFCG_Updater
         /// <returns>File and directory listing as a List</returns>
         static List<string> getDirectoryList(string filename)
         {
-            FtpWebRequest request = (FtpWebRequest)WebRequest.Create("ftp://updates.example/AFCG/" + filename);
+            FtpWebRequest request = (FtpWebRequest)WebRequest.Create(Global.server + filename);
             request.KeepAlive = false;
             request.Method = WebRequestMethods.Ftp.ListDirectory;
             request.Credentials = new NetworkCredential("Updater", "PASSWORD_PLACEHOLDER");
@@ -169,12 +169,12 @@ namespace AFCG_Updater
             {
                 try
                 {
-                    client.DownloadFile("ftp://updates.example/AFCG/" + filename, filename.Replace('/', '\\'));
+                    client.DownloadFile(Global.server + filename, filename.Replace('/', '\\'));
                 }
                 catch
                 {
                     client.Credentials = new NetworkCredential("Updater", "PASSWORD_PLACEHOLDER");
-                    client.DownloadFile("ftp://updates.example/AFCG/" + filename, filename.Replace('/', '\\'));
+                    client.DownloadFile(Global.server + filename, filename.Replace('/', '\\'));
                 }
                 if (!silent) { Console.Write("Complete.\r\n"); }
             }
