@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace AFCG_Updater.Tests
@@ -84,9 +85,9 @@ namespace AFCG_Updater.Tests
                 using Process updater = Process.Start(info);
                 updater.BeginErrorReadLine();
                 updater.StandardInput.Close();
-                string output = updater.StandardOutput.ReadToEnd();
+                Task<string> output = updater.StandardOutput.ReadToEndAsync();
                 Assert.True(updater.WaitForExit(120000));
-                return output;
+                return output.Result;
             }
             finally
             {
