@@ -40,11 +40,12 @@ namespace AFCG_Updater
                 //Check if update required
                 if (serverVersion > localVersion)
                 {
-                    downloadFile("update.bat", true);
-                    downloadFile("new.exe", true);
-                    Process process = new Process();
-                    process.StartInfo.FileName = "update.bat";
-                    process.Start();
+                    if (downloadFile("update.bat", true) && downloadFile("new.exe", true))
+                    {
+                        Process process = new Process();
+                        process.StartInfo.FileName = "update.bat";
+                        process.Start();
+                    }
                     return;
                 }
 
@@ -125,11 +126,11 @@ namespace AFCG_Updater
             //Prefix entries with the directory name
             if (directory.Count > 0)
             {
-                if (!directory[0].Contains(filename.Split('/')[0]))
+                if (!directory[0].Contains(filename))
                 {
                     for (int i = 0; i < directory.Count; i++)
                     {
-                        directory[i] = filename.Split('/')[0] + "/" + directory[i];
+                        directory[i] = filename + "/" + directory[i];
                     }
                 }
             }
@@ -160,9 +161,11 @@ namespace AFCG_Updater
         /// </summary>
         /// <param name="filename">Should not start with a slash.</param>
         /// <param name="silent">True disables console output.</param>
-        static void downloadFile(string filename, bool silent)
+        /// <returns>True when the file was downloaded.</returns>
+        static bool downloadFile(string filename, bool silent)
         {
-            if (Global.noImages && filename.Contains(".jpg")){ return; }
+            if (Global.noImages && filename.Contains(".jpg")){ return false; }
+            bool complete = false;
             WebClient client = new WebClient();
             if (!silent) { Console.Write("Downloading file: " + filename + " ..."); }
             try
@@ -177,12 +180,14 @@ namespace AFCG_Updater
                     client.DownloadFile(Global.server + filename, filename.Replace('/', '\\'));
                 }
                 if (!silent) { Console.Write("Complete.\r\n"); }
+                complete = true;
             }
             catch
             {
                 if (!silent) { Console.Write("Failed to complete.\r\n"); }
             }
             client.Dispose();
+            return complete;
         }
 
         /// <summary>

@@ -110,8 +110,9 @@ namespace AFCG_Updater.Tests
         public void AllFetchesMissingFilesKeepsExistingOnesAndRefreshesAfcgExe()
         {
             string local = newFolder(new Dictionary<string, string> { ["readme.txt"] = "local", ["AFCG.exe"] = "old" });
-            run(local, "1.0.0.0", new[] { "AFCG.exe", "readme.txt", "new.exe", "update.bat", "Images/title.jpg" }, "/all");
+            run(local, "1.0.0.0", new[] { "AFCG.exe", "readme.txt", "new.exe", "update.bat", "Images/title.jpg", "Images/Menu/start.jpg" }, "/all");
             Assert.Equal("server Images/title.jpg", read(local, "Images/title.jpg"));
+            Assert.Equal("server Images/Menu/start.jpg", read(local, "Images/Menu/start.jpg"));
             Assert.Equal("server AFCG.exe", read(local, "AFCG.exe"));
             Assert.Equal("local", read(local, "readme.txt"));
             // the updater's own files are not game files
